@@ -112,8 +112,8 @@ namespace BepInEx.Configuration
             foreach (var line in File.Exists(path) ? File.ReadAllLines(path).Select(l => l.Trim()) : new string[0])
             {
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line[1..^1];
-                else if (!line.StartsWith("#") && line.Contains('='))
-                    fileValues[(section, line.Split('=', 2)[0].Trim())] = line.Split('=', 2)[1].Trim();
+                else if (!line.StartsWith("#") && line.Split('=', 2) is [var key, var value])
+                    fileValues[(section, key.Trim())] = value.Trim();
             }
         }
 
