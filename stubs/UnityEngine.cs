@@ -22,11 +22,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(original.name);
             foreach (var component in original.components.Where(c => !(c is Transform)))
-            {
-                var clone = copy.AddComponent(component.GetType());
-                for (var type = component.GetType(); type != typeof(Component); type = type.BaseType)
-                    CopyFields(component, clone, type);
-            }
+                CopyFields(component, copy.AddComponent(component.GetType()), typeof(Component));
             foreach (var child in original.transform.children)
                 copy.transform.children.Add(Instantiate(child.gameObject).transform);
             return copy;
@@ -35,7 +31,7 @@ namespace UnityEngine
         /// <summary>Sends OnDestroy to each component of the object and of its children.</summary>
         public static void Destroy(GameObject obj)
         {
-            foreach (var component in obj.components.ToList())
+            foreach (var component in obj.components)
                 Send(component, "OnDestroy");
             foreach (var child in obj.transform.children)
                 Destroy(child.gameObject);
@@ -45,10 +41,12 @@ namespace UnityEngine
             component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 ?.Invoke(component, null);
 
-        private static void CopyFields(object from, object to, Type type)
+        /// <summary>Copies the fields that the object's type and its bases below <paramref name="stop"/> declare.</summary>
+        private static void CopyFields(object from, object to, Type stop)
         {
-            foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                field.SetValue(to, Copy(field.GetValue(from)));
+            for (var type = from.GetType(); type != stop; type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    field.SetValue(to, Copy(field.GetValue(from)));
         }
 
         private static object Copy(object value)
@@ -61,8 +59,7 @@ namespace UnityEngine
                 return copy;
             }
             var data = RuntimeHelpers.GetUninitializedObject(value.GetType());
-            for (var type = value.GetType(); type != typeof(object); type = type.BaseType)
-                CopyFields(value, data, type);
+            CopyFields(value, data, typeof(object));
             return data;
         }
     }

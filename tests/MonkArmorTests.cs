@@ -148,7 +148,6 @@ public class MonkArmorTests : IDisposable
     [Fact]
     public void TheSetEffectStrengthensUnarmedHitsOnly()
     {
-        Directory.CreateDirectory(configPath);
         File.WriteAllText(Path.Combine(configPath, Guid + ".cfg"), "[Server config]\nMonkSetEffectDamageModifier = 1.5\n");
         Load();
 
