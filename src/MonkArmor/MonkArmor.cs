@@ -51,8 +51,8 @@ namespace MonkArmor
         /// </summary>
         private void Awake()
         {
-            AssetBundle christianityAssetBundle = AssetUtils.LoadAssetBundleFromResources("monkarmor");
-            if (christianityAssetBundle == null)
+            AssetBundle monkArmorAssetBundle = AssetUtils.LoadAssetBundleFromResources("monkarmor");
+            if (monkArmorAssetBundle == null)
             {
                 print("Error loading assetbundle monkarmor");
                 return;
@@ -70,9 +70,9 @@ namespace MonkArmor
             {
                 // Items that were registered before an exception stay registered; the rest of
                 // AddItems is skipped.
-                AddItems(christianityAssetBundle);
-                AddCreatures(christianityAssetBundle);
-                AddPieces(christianityAssetBundle);
+                AddItems(monkArmorAssetBundle);
+                AddCreatures(monkArmorAssetBundle);
+                AddPieces(monkArmorAssetBundle);
             }
             catch (Exception e)
             {
@@ -82,7 +82,7 @@ namespace MonkArmor
             {
                 // Passing false frees only the bundle file; the loaded prefabs and assets stay
                 // usable by the registered items.
-                christianityAssetBundle.Unload(false);
+                monkArmorAssetBundle.Unload(false);
             }
 
             // Subscribed after the bundle work; the handler removes itself so it runs once.
@@ -144,9 +144,9 @@ namespace MonkArmor
         /// <summary>
         /// Registers every robe style, the pants and the hood, each with a workbench recipe.
         /// </summary>
-        private void AddItems(AssetBundle christianityAssetBundle)
+        private void AddItems(AssetBundle monkArmorAssetBundle)
         {
-            var monkRobe = christianityAssetBundle.LoadAsset<GameObject>("MonkRobe");
+            var monkRobe = monkArmorAssetBundle.LoadAsset<GameObject>("MonkRobe");
             var monkRobeitem = new CustomItem(monkRobe, true);
             ItemManager.Instance.AddItem(monkRobeitem);
             var monkRobeRecipe = ScriptableObject.CreateInstance<Recipe>();
@@ -188,7 +188,7 @@ namespace MonkArmor
 
             // The robe styles below are cloned from this prefab, so its name and icon are set
             // first and then overwritten on each clone.
-            var monkRobeDoubleAxe = christianityAssetBundle.LoadAsset<GameObject>("MonkRobeAlter");
+            var monkRobeDoubleAxe = monkArmorAssetBundle.LoadAsset<GameObject>("MonkRobeAlter");
             monkRobeDoubleAxe.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_monk_robedoubleaxe";
             var spritePath = location.DirectoryName + "/MonkRobeSpriteAxe.png";
             // Only the first icon slot is replaced; the other slots keep what the prefab had.
@@ -326,7 +326,7 @@ namespace MonkArmor
             ItemManager.Instance.AddRecipe(monkRobeVikingRecipeitem);
             print("monk robe viking item added");
 
-            var monkPants = christianityAssetBundle.LoadAsset<GameObject>("MonkPants");
+            var monkPants = monkArmorAssetBundle.LoadAsset<GameObject>("MonkPants");
             var monkPantsitem = new CustomItem(monkPants, true);
             ItemManager.Instance.AddItem(monkPantsitem);
             var monkPantsRecipe = ScriptableObject.CreateInstance<Recipe>();
@@ -352,7 +352,7 @@ namespace MonkArmor
             ItemManager.Instance.AddRecipe(monkRobeRecipeitem);
             print("monk pants item added");
 
-            var monkHood = christianityAssetBundle.LoadAsset<GameObject>("MonkHood");
+            var monkHood = monkArmorAssetBundle.LoadAsset<GameObject>("MonkHood");
             var monkHoodItem = new CustomItem(monkHood, true);
             ItemManager.Instance.AddItem(monkHoodItem);
             var monkHoodRecipe = ScriptableObject.CreateInstance<Recipe>();
@@ -376,11 +376,11 @@ namespace MonkArmor
             print("monk hood item added");
         }
 
-        private void AddCreatures(AssetBundle christianityAssetBundle)
+        private void AddCreatures(AssetBundle monkArmorAssetBundle)
         {
         }
 
-        private void AddPieces(AssetBundle christianityAssetBundle)
+        private void AddPieces(AssetBundle monkArmorAssetBundle)
         {
         }
 
