@@ -167,16 +167,16 @@ namespace MonkArmor
             monkRobeReq5.m_amountPerLevel = 1;
             // Shared by the robe and every robe style; monkRobeReq3 is built but not put in this
             // list.
-            List<Piece.Requirement> getResources = new List<Piece.Requirement>
+            List<Piece.Requirement> resources = new List<Piece.Requirement>
             {
                 monkRobeReq1,
                 monkRobeReq2,
                 monkRobeReq4,
                 monkRobeReq5
             };
-            // ToArray copies the list into the array, so reassigning getResources later leaves
+            // ToArray copies the list into the array, so reassigning resources later leaves
             // this recipe's array as is.
-            monkRobeRecipe.m_resources = getResources.ToArray();
+            monkRobeRecipe.m_resources = resources.ToArray();
             CustomRecipe monkRobeRecipeitem = new CustomRecipe(monkRobeRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeRecipeitem);
             // The value returned here is not used.
@@ -200,7 +200,7 @@ namespace MonkArmor
             monkRobeDoubleAxeRecipe.name = "MonkRobeDoubleAxe";
             monkRobeDoubleAxeRecipe.m_item = monkRobeDoubleAxe.GetComponent<ItemDrop>();
             monkRobeDoubleAxeRecipe.m_craftingStation = Mock<CraftingStation>.Create("piece_workbench");
-            monkRobeDoubleAxeRecipe.m_resources = getResources.ToArray();
+            monkRobeDoubleAxeRecipe.m_resources = resources.ToArray();
             CustomRecipe monkRobeDoubleAxeRecipeitem = new CustomRecipe(monkRobeDoubleAxeRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeDoubleAxeRecipeitem);
             print("monk robe double axe item added");
@@ -229,7 +229,7 @@ namespace MonkArmor
             monkRobeSwordRecipe.name = "MonkRobeSword";
             monkRobeSwordRecipe.m_item = monkRobeSword.GetComponent<ItemDrop>();
             monkRobeSwordRecipe.m_craftingStation = Mock<CraftingStation>.Create("piece_workbench");
-            monkRobeSwordRecipe.m_resources = getResources.ToArray();
+            monkRobeSwordRecipe.m_resources = resources.ToArray();
             CustomRecipe monkRobeSwordRecipeitem = new CustomRecipe(monkRobeSwordRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeSwordRecipeitem);
             print("monk robe sword item added");
@@ -252,7 +252,7 @@ namespace MonkArmor
             monkRobeBowRecipe.name = "MonkRobeBow";
             monkRobeBowRecipe.m_item = monkRobeBow.GetComponent<ItemDrop>();
             monkRobeBowRecipe.m_craftingStation = Mock<CraftingStation>.Create("piece_workbench");
-            monkRobeBowRecipe.m_resources = getResources.ToArray();
+            monkRobeBowRecipe.m_resources = resources.ToArray();
             CustomRecipe monkRobeBowRecipeitem = new CustomRecipe(monkRobeBowRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeBowRecipeitem);
             print("monk robe bow item added");
@@ -275,7 +275,7 @@ namespace MonkArmor
             monkRobeHelmetRecipe.name = "MonkRobeHelmet";
             monkRobeHelmetRecipe.m_item = monkRobeHelmet.GetComponent<ItemDrop>();
             monkRobeHelmetRecipe.m_craftingStation = Mock<CraftingStation>.Create("piece_workbench");
-            monkRobeHelmetRecipe.m_resources = getResources.ToArray();
+            monkRobeHelmetRecipe.m_resources = resources.ToArray();
             CustomRecipe monkRobeHelmetRecipeitem = new CustomRecipe(monkRobeHelmetRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeHelmetRecipeitem);
             print("monk robe helmet item added");
@@ -298,7 +298,7 @@ namespace MonkArmor
             monkRobeShieldRecipe.name = "MonkRobeShield";
             monkRobeShieldRecipe.m_item = monkRobeShield.GetComponent<ItemDrop>();
             monkRobeShieldRecipe.m_craftingStation = Mock<CraftingStation>.Create("piece_workbench");
-            monkRobeShieldRecipe.m_resources = getResources.ToArray();
+            monkRobeShieldRecipe.m_resources = resources.ToArray();
             CustomRecipe monkRobeShieldRecipeitem = new CustomRecipe(monkRobeShieldRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeShieldRecipeitem);
             print("monk robe shield item added");
@@ -321,7 +321,7 @@ namespace MonkArmor
             monkRobeVikingRecipe.name = "MonkRobeViking";
             monkRobeVikingRecipe.m_item = monkRobeViking.GetComponent<ItemDrop>();
             monkRobeVikingRecipe.m_craftingStation = Mock<CraftingStation>.Create("piece_workbench");
-            monkRobeVikingRecipe.m_resources = getResources.ToArray();
+            monkRobeVikingRecipe.m_resources = resources.ToArray();
             CustomRecipe monkRobeVikingRecipeitem = new CustomRecipe(monkRobeVikingRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeVikingRecipeitem);
             print("monk robe viking item added");
@@ -338,14 +338,14 @@ namespace MonkArmor
             var monkPantsReq4 = MockRequirement.Create("Silver", 2, true);
             monkPantsReq4.m_amountPerLevel = 2;
             // Pants reuse the robe's thread and coin requirement objects and add hide and silver.
-            getResources = new List<Piece.Requirement>
+            resources = new List<Piece.Requirement>
             {
                 monkRobeReq1,
                 monkRobeReq2,
                 monkPantsReq2,
                 monkPantsReq4
             };
-            monkPantsRecipe.m_resources = getResources.ToArray();
+            monkPantsRecipe.m_resources = resources.ToArray();
             // The robe's recipe variable is reused here; the robe's recipe was already added, so
             // it is not touched.
             monkRobeRecipeitem = new CustomRecipe(monkPantsRecipe, true, true);
@@ -362,14 +362,14 @@ namespace MonkArmor
             var monkHoodReq2 = MockRequirement.Create("LoxPelt", 2, true);
             monkHoodReq2.m_amountPerLevel = 2;
             // Hood reuses the thread, coin and silver requirements and adds lox pelt.
-            getResources = new List<Piece.Requirement>
+            resources = new List<Piece.Requirement>
             {
                 monkRobeReq1 ,
                 monkRobeReq2,
                 monkHoodReq2,
                 monkPantsReq4
   };
-            monkHoodRecipe.m_resources = getResources.ToArray();
+            monkHoodRecipe.m_resources = resources.ToArray();
             // Again reuses the robe's variable for a new recipe object.
             monkRobeRecipeitem = new CustomRecipe(monkHoodRecipe, true, true);
             ItemManager.Instance.AddRecipe(monkRobeRecipeitem);
