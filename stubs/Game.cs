@@ -41,11 +41,7 @@ public class Recipe : ScriptableObject
     public Piece.Requirement[] m_resources;
 }
 
-public class StatusEffect : ScriptableObject
-{
-}
-
-public class SE_Stats : StatusEffect
+public class SE_Stats : ScriptableObject
 {
     /// <summary>Called for each hit of the player who has the effect; the base does nothing.</summary>
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData)
